@@ -1,0 +1,29 @@
+namespace SerenityCredentialProvider.NET.Interop
+{
+    using System.Runtime.CompilerServices;
+    using System.Runtime.InteropServices;
+    using System.Security;
+    using System.Security.Permissions;
+
+    /// <summary>
+    /// Layout must stay sequential with Pack = 4 so each descriptor matches what the logon
+    /// interface reads.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    [TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "SerenityCredentialProvider.NET.Interop._CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR")]
+    public struct _CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR
+    {
+        public uint dwFieldID;
+
+        public SerenityCredentialProvider.NET.Interop._CREDENTIAL_PROVIDER_FIELD_TYPE cpft;
+
+        /// <summary>
+        /// Marshalled as a null-terminated UTF-16 pointer; reordering or retyping fields shifts
+        /// every later offset.
+        /// </summary>
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string pszLabel;
+
+        public System.Guid guidFieldType;
+    }
+}
