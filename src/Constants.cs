@@ -19,14 +19,14 @@ namespace SerenityCredentialProvider.NET
             Username,
             GarraNorList,
             Password,
-            LoginButton,
-            Domain,
-            LogonStatus,
-            Activate,
-            ChangePIN,
-            EnterPasswordManually,
-            SelectGarranor,
-            EnableBluetooth
+            SubmitButton,
+            DomainName,
+            CurrentUserInStatusText,
+            PinCode,
+            ChangePin,
+            EnterPasswordManuallyLink,
+            SelectGarranorListLink,
+            BluetoothRestrictedWarning
         }
 
         /// <summary>

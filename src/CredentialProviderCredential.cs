@@ -37,7 +37,7 @@ using Utils = DorlaDex.Common.TransferService.Core.Utils;
 
 namespace SerenityCredentialProvider.NET
 {
-    public partial class CredentialProviderCredential : ICredentialProviderCredential
+    public partial class CredentialProviderCredential : ICredentialProviderCredential2
     {
         /// <summary>
         /// Transaction-state code for "server needed". It has its own case in the handler and is
@@ -153,15 +153,15 @@ namespace SerenityCredentialProvider.NET
         {
             new REPORT_RESULT_STATUS_INFO()
             {
-            ntsStatus = (int)Enum.NtStatusType.STATUS_LOGON_FAILURE,
+            ntsStatus = CredentialStatus.STATUS_LOGON_FAILURE,
             ntsSubstatus = 0,
             pwzMessage = "Incorrect password or username.",
             cpsi = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR
             },
             new REPORT_RESULT_STATUS_INFO()
             {
-            ntsStatus = (int)Enum.NtStatusType.STATUS_ACCOUNT_RESTRICTION,
-            ntsSubstatus = (int)Enum.NtStatusType.STATUS_ACCOUNT_DISABLED,
+            ntsStatus = CredentialStatus.STATUS_ACCOUNT_RESTRICTION,
+            ntsSubstatus = CredentialStatus.STATUS_ACCOUNT_DISABLED,
             pwzMessage = "The account is disabled.",
             cpsi = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_WARNING,
             },
@@ -470,7 +470,7 @@ namespace SerenityCredentialProvider.NET
 
                 if (view.usageScenario == _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CHANGE_PASSWORD)
                 {
-                    return Constants.S_OK;
+                    return Constants.HRESULT.S_OK;
                 }
 
                 try
@@ -499,7 +499,7 @@ namespace SerenityCredentialProvider.NET
                 credentialProviderCredentialEvents.AppendFieldComboBoxItem(this, (uint)Constants.CredentialProviderFields.GarraNorList, "Scanning for GarraNors...");
             }
 
-            return Constants.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         private async Task CheckAdapterStatus()
@@ -589,12 +589,13 @@ namespace SerenityCredentialProvider.NET
 
         private async void CheckForUpdates()
         {
-            // Only waits until the config is ready and does nothing else. The URL overload is not
-            // called from here.
+            // Waits until the config is ready, then checks the configured update endpoint.
             while (serviceConfig.ConfigReady == false)
             {
                 await Task.Delay(500);
             }
+
+            CheckForUpdates(serviceConfig.UpdateEndpoint);
         }
 
         private async void CheckForUpdates(string requestUrl)
@@ -820,7 +821,7 @@ namespace SerenityCredentialProvider.NET
 
             if (view.usageScenario == _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CHANGE_PASSWORD)
             {
-                return Constants.S_OK;
+                return Constants.HRESULT.S_OK;
             }
 
             // The card connection is kept when a companion session uses it.
@@ -853,7 +854,7 @@ namespace SerenityCredentialProvider.NET
                 transferService = null;
             }
 
-            return Constants.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         public virtual int SetSelected(out int pbAutoLogon)
@@ -864,7 +865,7 @@ namespace SerenityCredentialProvider.NET
 
             if (view.usageScenario == _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CHANGE_PASSWORD)
             {
-                return Constants.S_OK;
+                return Constants.HRESULT.S_OK;
             }
 
             if (WasDeselected)
@@ -884,7 +885,7 @@ namespace SerenityCredentialProvider.NET
             }
 
             Logger.Info("SetSelected S_OK");
-            return Constants.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         private async void OnSelected()
@@ -918,7 +919,7 @@ namespace SerenityCredentialProvider.NET
             WasDeselected = true;
             OnDeselected();
 
-            return Constants.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         private async void OnDeselected()
@@ -942,7 +943,7 @@ namespace SerenityCredentialProvider.NET
         public virtual int GetFieldState(uint dwFieldID, out _CREDENTIAL_PROVIDER_FIELD_STATE pcpfs, out _CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE pcpfis)
         {
             view.GetFieldState((int)dwFieldID, out pcpfs, out pcpfis);
-            return Constants.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         /// <summary>
@@ -954,7 +955,7 @@ namespace SerenityCredentialProvider.NET
         public virtual int GetStringValue(uint dwFieldID, out string ppsz)
         {
             ppsz = view.GetValue((int)dwFieldID);
-            return Constants.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         public virtual int GetBitmapValue(uint dwFieldID, out IntPtr phbmp)
@@ -969,7 +970,7 @@ namespace SerenityCredentialProvider.NET
             }
 
             phbmp = tileIcon == null ? IntPtr.Zero : tileIcon.GetHbitmap();
-            return Constants.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         private void TryLoadUserIcon()
@@ -993,7 +994,7 @@ namespace SerenityCredentialProvider.NET
         {
             pdwAdjacentTo = (uint)submitButtonAdjacentField;
 
-            return Constants.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         public virtual int GetComboBoxValueCount(uint dwFieldID, out uint pcItems, out uint pdwSelectedItem)
@@ -1001,13 +1002,13 @@ namespace SerenityCredentialProvider.NET
             pcItems = 0;
             pdwSelectedItem = 0;
 
-            return Constants.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         public virtual int GetComboBoxValueAt(uint dwFieldID, uint dwItem, out string ppszItem)
         {
             ppszItem = "";
-            return Constants.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         public virtual int SetStringValue(uint dwFieldID, string psz)
@@ -1031,7 +1032,7 @@ namespace SerenityCredentialProvider.NET
                 SetFieldString((uint)Constants.CredentialProviderFields.DomainName, domainStatus);
             }
 
-            return Constants.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         public virtual int SetCheckboxValue(uint dwFieldID, int bChecked)
@@ -1071,7 +1072,7 @@ namespace SerenityCredentialProvider.NET
                 }
             }
 
-            return Constants.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         private void SetStatusMessage(string statusMessage, bool isErrorMessage)
@@ -1284,7 +1285,7 @@ namespace SerenityCredentialProvider.NET
                 EnableBluetooth();
             }
 
-            return Constants.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         private static bool IsWebUrl(string value)
@@ -1691,7 +1692,7 @@ namespace SerenityCredentialProvider.NET
                             ppszOptionalStatusText = "Failed to login";
                             pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
                             loginInProgress = false;
-                            return Constants.S_OK;
+                            return Constants.HRESULT.S_OK;
                         }
 
                         StopScanningDevices();
@@ -1809,7 +1810,7 @@ namespace SerenityCredentialProvider.NET
                             pcpcs.ulAuthenticationPackage = inAuthPackage;
 
                             loginInProgress = false;
-                            return Constants.S_OK;
+                            return Constants.HRESULT.S_OK;
                         }
                         else if (view.usageScenario == _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI)
                         {
@@ -1833,7 +1834,7 @@ namespace SerenityCredentialProvider.NET
                                     pcpcs.ulAuthenticationPackage = inAuthPackage;
 
                                     loginInProgress = false;
-                                    return Constants.S_OK;
+                                    return Constants.HRESULT.S_OK;
                                 }
                                 else
                                 {
@@ -1896,7 +1897,7 @@ namespace SerenityCredentialProvider.NET
                     ppszOptionalStatusText = string.Empty;
                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_NONE;
                     loginInProgress = false;
-                    return Constants.S_OK;
+                    return Constants.HRESULT.S_OK;
                 }
                 catch (Exception e)
                 {
@@ -1906,7 +1907,7 @@ namespace SerenityCredentialProvider.NET
                     ppszOptionalStatusText = "Failed to login";
                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
                     loginInProgress = false;
-                    return Constants.S_OK;
+                    return Constants.HRESULT.S_OK;
                 }
                 finally
                 {
@@ -1927,7 +1928,7 @@ namespace SerenityCredentialProvider.NET
                 pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_NONE;
             }
 
-            return Constants.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         private bool IsPasswordEntry()
@@ -2071,13 +2072,13 @@ namespace SerenityCredentialProvider.NET
             }
 
             // Scanning starts again after any failure. On success the card is left alone.
-            if (ntsStatus != (int)NtStatusType.STATUS_SUCCESS)
+            if (ntsStatus != CredentialStatus.STATUS_SUCCESS)
             {
                 StartScanningDevices();
             }
 
             loginInProgress = false;
-            return Constants.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         public virtual int GetUserSid(out string sid)
@@ -2107,7 +2108,7 @@ namespace SerenityCredentialProvider.NET
                 }
             }
 
-            return Constants.S_OK;
+            return Constants.HRESULT.S_OK;
         }
 
         private async Task StartScanningDevices(bool clear = false)

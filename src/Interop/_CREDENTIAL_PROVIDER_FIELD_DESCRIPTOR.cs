@@ -10,7 +10,6 @@ namespace SerenityCredentialProvider.NET.Interop
     /// interface reads.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 4)]
-    [TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "SerenityCredentialProvider.NET.Interop._CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR")]
     public struct _CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR
     {
         public uint dwFieldID;

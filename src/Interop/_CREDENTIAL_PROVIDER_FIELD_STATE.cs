@@ -9,7 +9,6 @@ namespace SerenityCredentialProvider.NET.Interop
     /// Numbers are passed straight to the logon interface, so keep them unchanged; BOTH equals
     /// SELECTED plus DESELECTED.
     /// </summary>
-    [TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "SerenityCredentialProvider.NET.Interop._CREDENTIAL_PROVIDER_FIELD_STATE")]
     public enum _CREDENTIAL_PROVIDER_FIELD_STATE
     {
         CPFS_HIDDEN = 0,

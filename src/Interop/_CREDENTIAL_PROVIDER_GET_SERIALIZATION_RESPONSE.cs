@@ -9,7 +9,6 @@ namespace SerenityCredentialProvider.NET.Interop
     /// Values cross the interface as plain integers and must match native numbering; the first two
     /// return no credential.
     /// </summary>
-    [TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "SerenityCredentialProvider.NET.Interop._CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE")]
     public enum _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE
     {
         CPGSR_NO_CREDENTIAL_NOT_FINISHED = 0,

@@ -9,7 +9,6 @@ namespace SerenityCredentialProvider.NET.Interop
     /// Numbering is fixed natively; zero marks an invalid scenario, so an unset field never reads
     /// as logon.
     /// </summary>
-    [TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "SerenityCredentialProvider.NET.Interop._CREDENTIAL_PROVIDER_USAGE_SCENARIO")]
     public enum _CREDENTIAL_PROVIDER_USAGE_SCENARIO
     {
         CPUS_INVALID = 0,

@@ -9,7 +9,6 @@ namespace SerenityCredentialProvider.NET.Interop
     /// Layout must match the native property key: a format GUID followed by a property number.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 4)]
-    [TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "SerenityCredentialProvider.NET.Interop._tagpropertykey")]
     public struct _tagpropertykey
     {
         public System.Guid fmtid;
