@@ -27,6 +27,7 @@ namespace SerenityCredentialProvider.Tests
     public abstract class TileTest : IDisposable
     {
         private readonly List<Host> hosts = new List<Host>();
+        private readonly Dictionary<Host, StringWriter> outputs = new Dictionary<Host, StringWriter>();
         private readonly string settingsPath = Path.GetTempFileName();
         private DorlaDexService.DorlaDexService service;
         protected readonly string ManifestPath = Path.GetTempFileName();
@@ -108,10 +109,20 @@ namespace SerenityCredentialProvider.Tests
 
         protected Host Start(_CREDENTIAL_PROVIDER_USAGE_SCENARIO scenario = _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_LOGON, uint flags = 0, EnumeratedUser user = null, string serializationUser = null, string serializationPassword = null)
         {
-            var host = new Host(TextWriter.Synchronized(new StringWriter()));
+            var output = new StringWriter();
+            var host = new Host(output);
             hosts.Add(host);
+            outputs[host] = output;
             host.Start(scenario, flags, user, serializationUser, serializationPassword);
             return host;
+        }
+
+        /// <summary>
+        /// What the host has printed so far; read it once the host is done writing.
+        /// </summary>
+        protected string Output(Host host)
+        {
+            return outputs[host].ToString();
         }
 
         protected static void WaitFor(Func<bool> condition, string what, int seconds = 30)
