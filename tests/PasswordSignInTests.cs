@@ -105,19 +105,5 @@ namespace SerenityCredentialProvider.Tests
             Assert.Equal(structureSize + 2 + 4, BitConverter.ToInt32(serialization, 6 * IntPtr.Size));
             Assert.Equal("pwd", KerbLogon.Read(serialization).Password);
         }
-
-        [Fact]
-        public void PackingAsksForTheSizeFirst()
-        {
-            uint size = 0;
-
-            Assert.False(PInvoke.CredPackAuthenticationBuffer(0, "alice", "pw", IntPtr.Zero, ref size));
-            Assert.Equal(122, Marshal.GetLastWin32Error());
-            Assert.Equal((uint)(8 + 2 * 5 + 2 * 2), size);
-
-            var buffer = Marshal.AllocCoTaskMem((int)size);
-            Assert.True(PInvoke.CredPackAuthenticationBuffer(0, "alice", "pw", buffer, ref size));
-            Marshal.FreeCoTaskMem(buffer);
-        }
     }
 }

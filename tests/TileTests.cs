@@ -18,6 +18,7 @@ namespace SerenityCredentialProvider.Tests
         {
             var host = Start();
 
+            Assert.Contains("Tile image: loaded", Output(host));
             Assert.Equal(Enum.GetNames(typeof(Fields)).Length, host.Descriptors.Count);
             Assert.Equal(_CREDENTIAL_PROVIDER_FIELD_TYPE.CPFT_COMBOBOX, host.Descriptors[(int)Fields.GarraNorList].cpft);
             Assert.Equal("Enter Password Manually", host.Descriptors[(int)Fields.EnterPasswordManuallyLink].pszLabel);
