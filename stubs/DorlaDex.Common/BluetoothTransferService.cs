@@ -1,3 +1,4 @@
+// Replacement of the maker's common library: the Bluetooth LE transport to GarraNors.
 using System;
 using System.Collections.Generic;
 using System.Linq;

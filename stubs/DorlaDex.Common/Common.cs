@@ -1,3 +1,4 @@
+// Replacement of the maker's common library: hex, time, logger and the base ServiceConfig; Keys is a stand-in for the service's terminal key.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,3 +1,4 @@
+// Replacement of the maker's common library: the endpoint, notification and message types, and the card's answer codes.
 namespace DorlaDex.Common.TransferService.Core.Enum
 {
     /// <summary>

@@ -1,3 +1,4 @@
+// Replacement of the maker's common library: the transport, configuration and logger interfaces, and DiscoveryEndpointType.
 using System;
 using System.Collections.Generic;
 using System.Threading;

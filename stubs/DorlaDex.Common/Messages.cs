@@ -1,3 +1,4 @@
+// Replacement of the maker's common library: the messages a GarraNor answers with.
 using System.Collections.Generic;
 using System.Linq;
 using DorlaDex.Common;

@@ -1,3 +1,4 @@
+// Replacement of the maker's common library: the transport's device, notification and packet models.
 using System.Collections.Generic;
 using DorlaDex.Common.TransferService.Core.Enum;
 

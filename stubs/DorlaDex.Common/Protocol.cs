@@ -1,3 +1,4 @@
+// Replacement of the maker's common library: packing, unpacking and building the GarraNor messages, and the hex helpers.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+// Replacement of the maker's common library: the registry and system information helpers.
 using System;
 using System.Net;
 using System.Net.NetworkInformation;
