@@ -1,6 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
-using System.Text;
 using LogonUI;
 using SerenityCredentialProvider.NET;
 using SerenityCredentialProvider.NET.Interop;
@@ -44,19 +42,10 @@ namespace SerenityCredentialProvider.Tests
             var host = Start(_CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI);
             TypePassword(host, @"CONTOSO\alice", "Secret-1");
 
-            Assert.Equal(_CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_RETURN_CREDENTIAL_FINISHED, Submit(host, out var block));
+            host.Execute("submit");
 
-            var buffer = Marshal.AllocCoTaskMem(block.Length);
-            Marshal.Copy(block, 0, buffer, block.Length);
-            int maxUserName = 100, maxDomainName = 100, maxPassword = 100;
-            var userName = new StringBuilder(maxUserName);
-            var domainName = new StringBuilder(maxDomainName);
-            var password = new StringBuilder(maxPassword);
-            Assert.True(PInvoke.CredUnPackAuthenticationBuffer(0, buffer, (uint)block.Length, userName, ref maxUserName, domainName, ref maxDomainName, password, ref maxPassword));
-            Marshal.FreeCoTaskMem(buffer);
-            Assert.Equal("CONTOSO", domainName.ToString());
-            Assert.Equal("alice", userName.ToString());
-            Assert.Equal("Secret-1", password.ToString());
+            Assert.Contains("GetSerialization: CPGSR_RETURN_CREDENTIAL_FINISHED", Output(host));
+            Assert.Contains("domain 'CONTOSO', user 'alice', password 'Secret-1'", Output(host));
         }
 
         [Fact]
