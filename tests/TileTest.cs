@@ -118,11 +118,14 @@ namespace SerenityCredentialProvider.Tests
         }
 
         /// <summary>
-        /// What the host has printed so far; read it once the host is done writing.
+        /// What the host has printed so far.
         /// </summary>
         protected string Output(Host host)
         {
-            return outputs[host].ToString();
+            lock (outputs[host])
+            {
+                return outputs[host].ToString();
+            }
         }
 
         protected static void WaitFor(Func<bool> condition, string what, int seconds = 30)

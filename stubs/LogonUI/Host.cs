@@ -41,7 +41,6 @@ namespace LogonUI
     public class Host : ICredentialProviderCredentialEvents
     {
         private readonly TextWriter output;
-        private readonly object outputLock = new object();
         private _CREDENTIAL_PROVIDER_USAGE_SCENARIO scenario;
 
         public CredentialProvider Provider { get; } = new CredentialProvider();
@@ -243,7 +242,8 @@ namespace LogonUI
 
         public void Write(string line)
         {
-            lock (outputLock)
+            // The tests read the output while the credential's threads write to it.
+            lock (output)
             {
                 output.WriteLine(line);
                 output.Flush();
