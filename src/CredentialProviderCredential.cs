@@ -58,6 +58,7 @@ namespace SerenityCredentialProvider.NET
         private bool bluetoothAdapterSupported = false;
         private bool userIsIdle = false;
         private bool userIsIdleLong = false;
+        private uint idleTimeSeconds = 0;
 
         private Timer IdleTimer;
         private Timer CheckServiceStatusTimer;
@@ -123,6 +124,7 @@ namespace SerenityCredentialProvider.NET
         private bool deviceActivated = false;
         private Constants.CredentialProviderFields submitButtonAdjacentField = Constants.CredentialProviderFields.GarraNorList;
         private ICredentialProviderCredentialEvents credentialProviderCredentialEvents;
+        private IntPtr credentialProviderCredentialEventsUnknown;
         private UpdateManifest updateManifest;
         private bool UpdateAvailable = false;
         private bool loginInProgress = false;
@@ -142,8 +144,8 @@ namespace SerenityCredentialProvider.NET
         private List<string> listPreviousNetworkInterfaceStatus = new List<string>();
         private bool tempComboboxItem;
         private HttpClient httpClient { get; }
-        private CancellationTokenSource ctsTestWebService { get; } = null;
-        private CancellationTokenSource ctsCheckUpdates { get; } = null;
+        private CancellationTokenSource ctsTestWebService { get; set; } = null;
+        private CancellationTokenSource ctsCheckUpdates { get; set; } = null;
 
         /// <summary>
         /// Logon results matched by status and substatus. Anything not in this list shows no
@@ -330,6 +332,7 @@ namespace SerenityCredentialProvider.NET
 
             if (lastInputTimeSeconds > 30)
             {
+                idleTimeSeconds = lastInputTimeSeconds;
                 if (userIsIdle == false)
                 {
                     userIsIdle = true;
@@ -350,7 +353,7 @@ namespace SerenityCredentialProvider.NET
 
                 // Errors are cleared after more than two minutes away, so a returning user sees
                 // the current connection status again.
-                if (lastInputTimeSeconds > 120)
+                if (idleTimeSeconds > 120)
                 {
                     IsErrorMessage = false;
                 }
@@ -462,9 +465,9 @@ namespace SerenityCredentialProvider.NET
             if (pcpce != null)
             {
                 credentialProviderCredentialEvents = pcpce;
-                // Adds an extra COM reference on the events sink while it is held. UnAdvise
-                // releases it.
-                Marshal.AddRef(Marshal.GetIUnknownForObject(pcpce));
+                // Holds the COM reference that GetIUnknownForObject adds on the events sink while
+                // it is held. UnAdvise releases it.
+                credentialProviderCredentialEventsUnknown = Marshal.GetIUnknownForObject(pcpce);
                 Logger.Info($"pcpce is ICredentialProviderCredentialEvents2");
                 CredentialProviderActive = true;
 
@@ -616,6 +619,7 @@ namespace SerenityCredentialProvider.NET
                 }
 
                 CancellationTokenSource cts = new CancellationTokenSource();
+                ctsCheckUpdates = cts;
                 cts.CancelAfter(15000);
                 CancellationToken ctsToken = cts.Token;
 
@@ -712,6 +716,7 @@ namespace SerenityCredentialProvider.NET
                 }
 
                 CancellationTokenSource cts = new CancellationTokenSource();
+                ctsTestWebService = cts;
                 cts.CancelAfter(15000);
                 CancellationToken ctsToken = cts.Token;
 
@@ -815,7 +820,7 @@ namespace SerenityCredentialProvider.NET
         {
             if (credentialProviderCredentialEvents != null)
             {
-                Marshal.Release(Marshal.GetIUnknownForObject(credentialProviderCredentialEvents));
+                Marshal.Release(credentialProviderCredentialEventsUnknown);
                 credentialProviderCredentialEvents = null;
             }
 
@@ -1546,9 +1551,9 @@ namespace SerenityCredentialProvider.NET
                     pcpcs = new _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION();
 
                     uint authenticationPackage = 0;
-                    // Allocates a zero-size block so the CredUI path has a valid pointer to free
-                    // before its second pack call.
-                    IntPtr outSerialization = Marshal.AllocCoTaskMem(0);
+                    // No block until a path packs the credentials. The CredUI path's first pack
+                    // call takes the null pointer and only returns the size it needs.
+                    IntPtr outSerialization = IntPtr.Zero;
 
                     var enteredCredentials = GetEnteredCredentials();
                     Logger.Info("raw enteredCredentials - " + enteredCredentials);
@@ -1838,6 +1843,7 @@ namespace SerenityCredentialProvider.NET
                                 }
                                 else
                                 {
+                                    Marshal.FreeCoTaskMem(outSerialization);
                                     var error = "Failed to pack credentials";
                                     ppszOptionalStatusText = error;
                                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
@@ -2128,7 +2134,7 @@ namespace SerenityCredentialProvider.NET
 
         private void StopScanningDevices()
         {
-            transferService.StopScanning();
+            transferService?.StopScanning();
         }
 
         private async Task UpdateAvailableDevices()
@@ -2792,7 +2798,7 @@ namespace SerenityCredentialProvider.NET
                         var dataBytes = packet.ListFrames.OrderBy(x => x.FrameId)
                             .SelectMany(x => x.FrameData).Take((int)packet.ControlFrameHeader.PacketLength).ToList();
                         var msg = MessageBaseHelper.UnpackMessage<MessageBase>(dataBytes.ToArray());
-                        Logger.Info($"Message Type: {msg.MessageType}");
+                        Logger.Info($"Message Type: {msg?.MessageType}");
                         if (msg != null)
                         {
                             switch (msg.MessageType)
@@ -2861,7 +2867,7 @@ namespace SerenityCredentialProvider.NET
                         }
                         else
                         {
-                            Logger.Error($"Sequence number does not match, expected {MessageBaseHelper.MessageSequenceNumber} but got {msg.MSeq}");
+                            Logger.Error("Unable to unpack discovery message");
                         }
                     }
                     break;
@@ -2870,7 +2876,7 @@ namespace SerenityCredentialProvider.NET
                         var dataBytes = packet.ListFrames.OrderBy(x => x.FrameId)
                             .SelectMany(x => x.FrameData).Take((int)packet.ControlFrameHeader.PacketLength).ToList();
                         var msg = MessageBaseHelper.UnpackMessage<MessageBase>(dataBytes.ToArray());
-                        Logger.Info($"Message Type: {msg.MessageType}");
+                        Logger.Info($"Message Type: {msg?.MessageType}");
                         if (msg != null)
                         {
                             if (msg.MSeq == MessageBaseHelper.MessageSequenceNumber)

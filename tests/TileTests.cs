@@ -29,6 +29,13 @@ namespace SerenityCredentialProvider.Tests
             Assert.Equal(_CREDENTIAL_PROVIDER_FIELD_STATE.CPFS_DISPLAY_IN_SELECTED_TILE, State(host, Fields.EnterPasswordManuallyLink));
             Assert.Equal("Domain: " + SystemInfoHelper.GetDomainName(), Value(host, Fields.DomainName));
             Assert.Equal(Constants.HRESULT.E_NOTIMPL, new CredentialProvider().SetUsageScenario(_CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_PLAP, 0));
+
+            // LogonUI may release a tile that was never selected.
+            var unselected = new CredentialProvider();
+            unselected.SetUsageScenario(_CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_LOGON, 0);
+            unselected.GetCredentialAt(0, out var credential);
+            credential.Advise(new Host(System.IO.TextWriter.Null));
+            Assert.Equal(Constants.HRESULT.S_OK, credential.UnAdvise());
         }
 
         [Fact]
