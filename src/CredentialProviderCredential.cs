@@ -992,7 +992,7 @@ namespace SerenityCredentialProvider.NET
         {
             pbChecked = 0;
             ppszLabel = "";
-            return unchecked((int)0x80004001);
+            return Constants.HRESULT.E_NOTIMPL;
         }
 
         public virtual int GetSubmitButtonValue(uint dwFieldID, out uint pdwAdjacentTo)
@@ -1042,7 +1042,7 @@ namespace SerenityCredentialProvider.NET
 
         public virtual int SetCheckboxValue(uint dwFieldID, int bChecked)
         {
-            return unchecked((int)0x80004001);
+            return Constants.HRESULT.E_NOTIMPL;
         }
 
         public virtual int SetComboBoxSelectedValue(uint dwFieldID, uint dwSelectedItem)
@@ -1181,7 +1181,7 @@ namespace SerenityCredentialProvider.NET
                         isActivated = HandleActivationRequest(deviceInfo);
                         defaultStatusMessage = "";
 
-                        var fail = (garraNorResponseCodeType != 0);
+                        var fail = (garraNorResponseCodeType != (int)GarraNorAck.Ok);
                         if (!fail)
                         {
                             defaultStatusMessage = "Activation Complete";
@@ -1234,7 +1234,7 @@ namespace SerenityCredentialProvider.NET
                         {
                             var statusMessage = "";
 
-                            var success = (garraNorResponseCodeType == 0);
+                            var success = (garraNorResponseCodeType == (int)GarraNorAck.Ok);
                             if (success)
                             {
                                 statusMessage = "PIN Changed Successfully";
@@ -1804,7 +1804,7 @@ namespace SerenityCredentialProvider.NET
 
                             ppszOptionalStatusText = string.Empty;
                             pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_SUCCESS;
-                            pcpcs.clsidCredentialProvider = Guid.Parse("C78A97C0-8556-4B81-9E9E-4915308F633D");
+                            pcpcs.clsidCredentialProvider = Guid.Parse(Constants.CredentialProviderUID);
                             pcpcs.rgbSerialization = outSerialization;
                             // cbSerialization is taken from the size that
                             // KerbInteractiveUnlockLogonInit writes through the pointer, not from
@@ -1831,7 +1831,7 @@ namespace SerenityCredentialProvider.NET
                                 {
                                     ppszOptionalStatusText = string.Empty;
                                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_SUCCESS;
-                                    pcpcs.clsidCredentialProvider = Guid.Parse("C78A97C0-8556-4B81-9E9E-4915308F633D");
+                                    pcpcs.clsidCredentialProvider = Guid.Parse(Constants.CredentialProviderUID);
                                     pcpcs.rgbSerialization = outSerialization;
                                     pcpcs.cbSerialization = authenticationPackage;
                                     uint inAuthPackage;
@@ -1848,7 +1848,7 @@ namespace SerenityCredentialProvider.NET
                                     ppszOptionalStatusText = error;
                                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
                                     loginInProgress = false;
-                                    return unchecked((int)0x80004005);
+                                    return Constants.HRESULT.E_FAIL;
                                 }
                             }
 
@@ -2090,12 +2090,12 @@ namespace SerenityCredentialProvider.NET
         public virtual int GetUserSid(out string sid)
         {
             WindowsIdentity currentIdentity = WindowsIdentity.GetCurrent();
-            // Returns 1 (S_FALSE) when there is no signed-in user, such as the system account at
-            // the logon screen.
+            // Returns S_FALSE when there is no signed-in user, such as the system account at the
+            // logon screen.
             if (!currentIdentity.IsAuthenticated || currentIdentity.IsSystem)
             {
                 sid = null;
-                return 1;
+                return Constants.HRESULT.S_FALSE;
             }
             else
             {
