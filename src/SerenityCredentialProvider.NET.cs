@@ -60,7 +60,7 @@ namespace SerenityCredentialProvider.NET
         /// <summary>
         /// Decimal -1073741724 is 0xC0000064.
         /// </summary>
-        public const int STATUS_NO_SUCH_USER = unchecked((int)-1073741724);
+        public const int STATUS_NO_SUCH_USER = -1073741724;
     }
 
     /// <summary>
