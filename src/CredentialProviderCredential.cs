@@ -109,7 +109,7 @@ namespace SerenityCredentialProvider.NET
         private int defaultMaxWaitTimeSeconds = 45;
         private int maxWaitTimeSeconds = 45;
         private int timeWaitedSeconds = 0;
-        private int defaultMaxWaitTimeActivationseconds = 180;
+        private int defaultMaxWaitTimeActivationSeconds = 180;
         private int maxWaitTimeActivationSeconds = 180;
         private bool loginCancelled = false;
         private bool disconnectAfterCancel = false;
@@ -139,7 +139,7 @@ namespace SerenityCredentialProvider.NET
         private Bitmap tileIcon = null;
         private bool lastSelectedDevicePopulated = false;
         private DeviceInfo lastSelectedDevice = null;
-        private object availableDevicesSemaphore = new object();
+        private object availableDevicesLock = new object();
         private List<DeviceInfo> listAvailableDevices = new List<DeviceInfo>();
         private List<string> listPreviousNetworkInterfaceStatus = new List<string>();
         private bool tempComboboxItem;
@@ -426,8 +426,8 @@ namespace SerenityCredentialProvider.NET
 
         private async void GetDiscoveryEndpointTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            var transactionStateElapsed = (DateTime.Now - getDiscoveryEndpointTimerStarted).TotalMilliseconds;
-            Logger.Info($"GetDiscoveryEndpointTimer_Elapsed: {transactionStateElapsed}ms");
+            var discoveryEndpointElapsed = (DateTime.Now - getDiscoveryEndpointTimerStarted).TotalMilliseconds;
+            Logger.Info($"GetDiscoveryEndpointTimer_Elapsed: {discoveryEndpointElapsed}ms");
             discoveryEndpointTries++;
             if (discoveryEndpointTries <= maxDiscoveryEndpointTries)
             {
@@ -1550,7 +1550,7 @@ namespace SerenityCredentialProvider.NET
                     pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_RETURN_CREDENTIAL_FINISHED;
                     pcpcs = new _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION();
 
-                    uint authenticationPackage = 0;
+                    uint serializationSize = 0;
                     // No block until a path packs the credentials. The CredUI path's first pack
                     // call takes the null pointer and only returns the size it needs.
                     IntPtr outSerialization = IntPtr.Zero;
@@ -1798,7 +1798,7 @@ namespace SerenityCredentialProvider.NET
                             securePassword = "";
 
                             byte[] serialization = new byte[] { };
-                            managedHelpers.KerbInteractiveUnlockLogonInit(domainNameFromEnteredCredentials, userName, password, (int)view.usageScenario, ref serialization, &authenticationPackage);
+                            managedHelpers.KerbInteractiveUnlockLogonInit(domainNameFromEnteredCredentials, userName, password, (int)view.usageScenario, ref serialization, &serializationSize);
                             outSerialization = Marshal.AllocCoTaskMem(serialization.Length);
                             Marshal.Copy(serialization, 0, outSerialization, serialization.Length);
 
@@ -1809,7 +1809,7 @@ namespace SerenityCredentialProvider.NET
                             // cbSerialization is taken from the size that
                             // KerbInteractiveUnlockLogonInit writes through the pointer, not from
                             // serialization.Length.
-                            pcpcs.cbSerialization = authenticationPackage;
+                            pcpcs.cbSerialization = serializationSize;
                             uint inAuthPackage;
                             PInvoke.RetrieveNegotiateAuthPackage(out inAuthPackage);
                             pcpcs.ulAuthenticationPackage = inAuthPackage;
@@ -1821,19 +1821,19 @@ namespace SerenityCredentialProvider.NET
                         {
                             int dwAuthFlags = 0;
                             // first pass get buffer length
-                            if (!PInvoke.CredPackAuthenticationBuffer(dwAuthFlags, fullUsername, securePassword, outSerialization, ref authenticationPackage))
+                            if (!PInvoke.CredPackAuthenticationBuffer(dwAuthFlags, fullUsername, securePassword, outSerialization, ref serializationSize))
                             {
                                 Marshal.FreeCoTaskMem(outSerialization);
-                                outSerialization = Marshal.AllocCoTaskMem((int)authenticationPackage);
+                                outSerialization = Marshal.AllocCoTaskMem((int)serializationSize);
 
                                 // second pass actually fill output buffer
-                                if (PInvoke.CredPackAuthenticationBuffer(dwAuthFlags, fullUsername, securePassword, outSerialization, ref authenticationPackage))
+                                if (PInvoke.CredPackAuthenticationBuffer(dwAuthFlags, fullUsername, securePassword, outSerialization, ref serializationSize))
                                 {
                                     ppszOptionalStatusText = string.Empty;
                                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_SUCCESS;
                                     pcpcs.clsidCredentialProvider = Guid.Parse(Constants.CredentialProviderUID);
                                     pcpcs.rgbSerialization = outSerialization;
-                                    pcpcs.cbSerialization = authenticationPackage;
+                                    pcpcs.cbSerialization = serializationSize;
                                     uint inAuthPackage;
                                     PInvoke.RetrieveNegotiateAuthPackage(out inAuthPackage);
                                     pcpcs.ulAuthenticationPackage = inAuthPackage;
@@ -2187,7 +2187,7 @@ namespace SerenityCredentialProvider.NET
 
             // Both the timer and the selection path change the device list and combo box, so those
             // changes are serialized here.
-            lock (availableDevicesSemaphore)
+            lock (availableDevicesLock)
             {
                 if (credentialProviderCredentialEvents != null)
                 {
@@ -2733,30 +2733,30 @@ namespace SerenityCredentialProvider.NET
         {
             if (maxWaitTimeSeconds < 120)
             {
-                var scanWaitTime = maxWaitTimeSeconds - timeWaitedSeconds;
-                if (scanWaitTime < 0)
+                var remainingWaitTime = maxWaitTimeSeconds - timeWaitedSeconds;
+                if (remainingWaitTime < 0)
                 {
-                    scanWaitTime = 0;
+                    remainingWaitTime = 0;
                 }
 
                 // Extends the deadline so the remaining wait is about a full default window again.
                 // For example, max 45 and waited 30 leaves 15 remaining, so max becomes 45 + (45 -
                 // 15) = 75, giving 45 more seconds. Growth stops once the limit reaches 120.
-                maxWaitTimeSeconds += defaultMaxWaitTimeSeconds - (scanWaitTime);
+                maxWaitTimeSeconds += defaultMaxWaitTimeSeconds - remainingWaitTime;
             }
 
             if (maxWaitTimeActivationSeconds < 240)
             {
-                var scanWaitTime = maxWaitTimeActivationSeconds - timeWaitedSeconds;
-                if (scanWaitTime < 0)
+                var remainingWaitTime = maxWaitTimeActivationSeconds - timeWaitedSeconds;
+                if (remainingWaitTime < 0)
                 {
-                    scanWaitTime = 0;
+                    remainingWaitTime = 0;
                 }
 
                 // Uses the same top-up rule for activation, with a 180 second default and a 240
                 // second cap. For example, max 180 and waited 100 leaves 80 remaining, so max
                 // becomes 180 + 100 = 280.
-                maxWaitTimeActivationSeconds += defaultMaxWaitTimeActivationseconds - (scanWaitTime);
+                maxWaitTimeActivationSeconds += defaultMaxWaitTimeActivationSeconds - remainingWaitTime;
             }
 
             Logger.Info($"ExtendMaxWaitTime maxWaitTimeSeconds {maxWaitTimeSeconds}s, maxWaitTimeActivationSeconds {maxWaitTimeActivationSeconds}s");
@@ -2806,9 +2806,9 @@ namespace SerenityCredentialProvider.NET
                                 case SerenityMessageTypes.CreateGetDiscoveryEndpointAck:
                                     {
                                         getDiscoveryEndpointTimer.Stop();
-                                        var transactionStateElapsed = (DateTime.Now - getDiscoveryEndpointTimerStarted).TotalMilliseconds;
+                                        var discoveryEndpointElapsed = (DateTime.Now - getDiscoveryEndpointTimerStarted).TotalMilliseconds;
                                         var getDiscoveryEndpointAck = MessageBaseHelper.UnpackMessage<GetDiscoveryEndpointAck>(dataBytes.ToArray());
-                                        Logger.Info($"Get Discovery Endpoint: {transactionStateElapsed}ms");
+                                        Logger.Info($"Get Discovery Endpoint: {discoveryEndpointElapsed}ms");
                                         if (getDiscoveryEndpointAck != null)
                                         {
                                             var listEndpoints = getDiscoveryEndpointAck.GetListEndpoints(dataBytes.ToArray());
@@ -2837,10 +2837,10 @@ namespace SerenityCredentialProvider.NET
                                 case SerenityMessageTypes.CreateGetDiscoveryEndpointVersionAck:
                                     {
                                         getDiscoveryEndpointTimer.Stop();
-                                        var transactionStateElapsed = (DateTime.Now - getDiscoveryEndpointTimerStarted).TotalMilliseconds;
+                                        var discoveryEndpointElapsed = (DateTime.Now - getDiscoveryEndpointTimerStarted).TotalMilliseconds;
                                         var getDiscoveryEndpointVersionAck = MessageBaseHelper.UnpackMessage<GetDiscoveryEndpointVersionAck>(dataBytes.ToArray());
 
-                                        Logger.Info($"Get Discovery Endpoint with Version: {transactionStateElapsed}ms");
+                                        Logger.Info($"Get Discovery Endpoint with Version: {discoveryEndpointElapsed}ms");
 
                                         if (getDiscoveryEndpointVersionAck != null)
                                         {
